@@ -62,6 +62,7 @@ public static class CutPlanner
 
     FillResult(res, lb.Layout, wx, wy, offX, offY, pr.MinRemnantMm);
     res.Guillotine = pr.Guillotine;
+    res.GapHalfMm = (Math.Max(0, pr.KerfMm) + Math.Max(0, pr.AllowanceMm)) / 2.0;
     return res;
   }
 
