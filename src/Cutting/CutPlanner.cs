@@ -140,8 +140,8 @@ public static class CutPlanner
 
       foreach (var part in req.Parts)
       {
-        double big = Math.Max(part.LengthMm, part.WidthMm);
-        double small = Math.Min(part.LengthMm, part.WidthMm);
+        double big = part.CanRotate ? Math.Max(part.LengthMm, part.WidthMm) : part.LengthMm;
+        double small = part.CanRotate ? Math.Min(part.LengthMm, part.WidthMm) : part.WidthMm;
         if (!PartFits(big, small, part.CanRotate, wx, wy))
         {
           fits = false;
@@ -202,8 +202,10 @@ public static class CutPlanner
       // The first invalid part aborts expansion; the partial list is returned but Solve ignores it
       // once error is set.
       if (pc.Quantity <= 0) { error = $"Деталь «{pc.Name}»: количество должно быть больше нуля."; return list; }
-      // Instances are stored as big × small; rotation is tracked separately by the genome.
-      double big = Math.Max(pc.LengthMm, pc.WidthMm), small = Math.Min(pc.LengthMm, pc.WidthMm);
+      // Instances are stored as big × small, or length × width when the part may not rotate;
+      // rotation is tracked separately by the genome.
+      double big = pc.CanRotate ? Math.Max(pc.LengthMm, pc.WidthMm) : pc.LengthMm;
+      double small = pc.CanRotate ? Math.Min(pc.LengthMm, pc.WidthMm) : pc.WidthMm;
       if (big <= 0 || small <= 0) { error = $"Деталь «{pc.Name}»: размеры должны быть больше нуля."; return list; }
       if (!PartFits(big, small, pc.CanRotate, wx, wy))
       {

@@ -23,7 +23,7 @@ public class SolveTests
   public void FreeLayoutPlacesEveryPartOnceInsideTheZoneWithoutOverlap()
   {
     var req = Request(2800, 2070, Part("Бок", 720, 560, 4), Part("Полка", 1200, 300, 6, canRotate: false),
-      Part("Дно", 900, 560, 3));
+      Part("Дно", 900, 560, 3), Part("Фасад", 300, 700, 2, canRotate: false));
     req.Params.EdgeTrimMm = 10;
     req.Params.KerfMm = 4;
 
@@ -33,7 +33,7 @@ public class SolveTests
     Assert.False(res.Guillotine);
     Assert.Equal("Негильотинный (Skyline)", res.Algorithm);
     var placed = res.Sheets.SelectMany(s => s.Parts.Select(p => (s.Index, p))).ToList();
-    Assert.Equal(13, placed.Count);
+    Assert.Equal(15, placed.Count);
     Assert.Equal(4, placed.Count(x => x.p.Name == "Бок"));
     Assert.Equal(6, placed.Count(x => x.p.Name == "Полка"));
     foreach (var (_, p) in placed)
@@ -42,6 +42,7 @@ public class SolveTests
       Assert.InRange(p.Y, 10 - 1e-6, 2060 - p.PhysH + 1e-6);
     }
     Assert.All(placed.Where(x => x.p.Name == "Полка"), x => Assert.True(!x.p.Rotated && x.p.PhysW == 1200));
+    Assert.All(placed.Where(x => x.p.Name == "Фасад"), x => Assert.Equal((false, 300.0, 700.0), (x.p.Rotated, x.p.PhysW, x.p.PhysH)));
     foreach (var (sheet, a) in placed)
       foreach (var (otherSheet, b) in placed)
         if (sheet == otherSheet && !ReferenceEquals(a, b))
