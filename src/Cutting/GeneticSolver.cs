@@ -73,13 +73,13 @@ internal static class GeneticSolver
 
             // The two best genomes pass on unchanged with their known fitness, so they are not
             // decoded again.
-            foreach (var e in Elite(pop, fits, Math.Min(2, popSize))) { next.Add(e); nextFits.Add(fits[pop.IndexOf(e)]); }
+            foreach (var e in Elite(pop, fits, Math.Min(2, popSize), p.Goal)) { next.Add(e); nextFits.Add(fits[pop.IndexOf(e)]); }
 
             while (next.Count < popSize)
             {
                 if (ct.IsCancellationRequested) break;
-                Genome parent1 = Tournament(pop, fits, rng);
-                Genome parent2 = Tournament(pop, fits, rng);
+                Genome parent1 = Tournament(pop, fits, rng, p.Goal);
+                Genome parent2 = Tournament(pop, fits, rng, p.Goal);
                 Genome child = Crossover(parent1, parent2, rng, n);
                 Mutate(child, rng, n);
                 var layout = LayoutDecoder.DecodeForGoal(items, child.Order, child.Rot, uw, uh, pl, pw, p);
@@ -97,7 +97,7 @@ internal static class GeneticSolver
             if (ct.IsCancellationRequested) return new GaResult(bestLayout ?? new List<PackedSheet>(), bestFit, evals, true);
             // The stall count grows only when a generation fails to change the best fitness, and
             // any improvement resets it.
-            if (Fitness.Compare(bestFit, prevBest) == 0) stall++;
+            if (Fitness.Compare(bestFit, prevBest, p.Goal) == 0) stall++;
             else stall = 0;
             if (stall >= p.StallGenerations) break;
         }
@@ -118,10 +118,10 @@ internal static class GeneticSolver
         return new Genome { Order = order, Rot = rot };
     }
 
-    private static List<Genome> Elite(List<Genome> population, Fitness[] fits, int count)
+    private static List<Genome> Elite(List<Genome> population, Fitness[] fits, int count, CutGoal goal)
     {
         var idx = Enumerable.Range(0, population.Count).ToArray();
-        Array.Sort(idx, (a, b) => Fitness.Compare(fits[a], fits[b], CutGoal.MinSheets));
+        Array.Sort(idx, (a, b) => Fitness.Compare(fits[a], fits[b], goal));
         var res = new List<Genome>(count);
         for (int i = 0; i < count; i++) res.Add(population[idx[i]]);
         return res;
@@ -131,13 +131,13 @@ internal static class GeneticSolver
     /// This is a three-way tournament with replacement, so the same genome may be drawn more than
     /// once.
     /// </summary>
-    private static Genome Tournament(List<Genome> population, Fitness[] fits, Random rng)
+    private static Genome Tournament(List<Genome> population, Fitness[] fits, Random rng, CutGoal goal)
     {
         int best = rng.Next(population.Count);
         for (int k = 1; k < 3; k++)
         {
             int c = rng.Next(population.Count);
-            if (Fitness.Compare(fits[c], fits[best], CutGoal.MinSheets) < 0) best = c;
+            if (Fitness.Compare(fits[c], fits[best], goal) < 0) best = c;
         }
         return population[best];
     }

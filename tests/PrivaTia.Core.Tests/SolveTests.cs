@@ -113,6 +113,13 @@ public class SolveTests
     var cancelled = CutPlanner.Solve(req, null, new CancellationToken(canceled: true));
     Assert.True(cancelled.Cancelled);
     Assert.Equal(1, cancelled.Evaluations);
+
+    // A smaller shared cut on the same sheets is progress for MinCut, so the search runs past the
+    // stall limit.
+    req.Params.Goal = CutGoal.MinCut;
+    var minCutProgress = new ListProgress();
+    CutPlanner.Solve(req, minCutProgress);
+    Assert.True(minCutProgress.Reports.Count > req.Params.StallGenerations + 1);
   }
 
   [Fact]
