@@ -123,8 +123,8 @@ public static class CutPlanner
       (SheetEdgeMode.WholeSheet, SheetEdgeMode.WholeSheet),
     };
 
-    // Деталь, не поместившаяся в варианте (Full, Full).
-    string? fallbackTrigger = null;
+    // Деталь, не поместившаяся в варианте (Full, Full), и в последнем проверенном варианте.
+    string? fallbackTrigger = null, lastTrigger = null;
 
     foreach (var (mx, my) in options)
     {
@@ -163,15 +163,16 @@ public static class CutPlanner
       // Триггер запоминается только из варианта (Full, Full).
       if (mx == SheetEdgeMode.Full && my == SheetEdgeMode.Full)
         fallbackTrigger = trigger;
+      lastTrigger = trigger;
     }
 
-    // Ни одна опция не подошла — назначаем (WholeSheet, WholeSheet) + TriggerPart.
+    // Ни одна опция не подошла — назначаем (WholeSheet, WholeSheet) + деталь, не поместившаяся без обрезки.
     return new EdgeFitReport
     {
       XMode = SheetEdgeMode.WholeSheet,
       YMode = SheetEdgeMode.WholeSheet,
       CanFit = false,
-      TriggerPart = fallbackTrigger,
+      TriggerPart = lastTrigger,
     };
   }
 

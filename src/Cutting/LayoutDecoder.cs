@@ -99,8 +99,8 @@ internal static class LayoutDecoder
       double areaB = rot[b] && ib.CanRotate ? ib.H * ib.W : ib.W * ib.H;
       int r = areaB.CompareTo(areaA);
       if (r != 0) return r;
-      double longA = rot[a] && ia.CanRotate ? ia.W : ia.W;
-      r = (rot[b] && ib.CanRotate ? ib.W : ib.W).CompareTo(longA);
+      double widthA = rot[a] && ia.CanRotate ? ia.H : ia.W;
+      r = (rot[b] && ib.CanRotate ? ib.H : ib.W).CompareTo(widthA);
       if (r != 0) return r;
       return a.CompareTo(b);
     });
@@ -522,10 +522,10 @@ internal static class LayoutDecoder
     int[] ordered = (int[])order.Clone();
     Array.Sort(ordered, (a, b) =>
     {
-      double wa = rot[a] && items[a].CanRotate ? items[a].W : items[a].H;
-      double wb = rot[b] && items[b].CanRotate ? items[b].W : items[b].H;
-      double ha = rot[a] && items[a].CanRotate ? items[a].H : items[a].W;
-      double hb = rot[b] && items[b].CanRotate ? items[b].H : items[b].W;
+      double wa = rot[a] && items[a].CanRotate ? items[a].H : items[a].W;
+      double wb = rot[b] && items[b].CanRotate ? items[b].H : items[b].W;
+      double ha = rot[a] && items[a].CanRotate ? items[a].W : items[a].H;
+      double hb = rot[b] && items[b].CanRotate ? items[b].W : items[b].H;
       int r = wb.CompareTo(wa);
       if (r != 0) return r;
       r = hb.CompareTo(ha);
