@@ -71,15 +71,15 @@ internal static class LayoutDecoder
     }
     var dec = Decode(items, order, rot, uw, uh, physicalLength, physicalWidth,
         p.Guillotine);
-    var nonGui = Decode(items, order, rot, uw, uh, physicalLength, physicalWidth, true);
+    var guillotinePlan = Decode(items, order, rot, uw, uh, physicalLength, physicalWidth, true);
     // An empty result means failure, so the other decode wins even if it uses more sheets.
-    if (nonGui.Count == 0) return dec;
-    if (dec.Count == 0) return nonGui;
-    if (nonGui.Count < dec.Count) return nonGui;
-    if (nonGui.Count > dec.Count) return dec;
+    if (guillotinePlan.Count == 0) return dec;
+    if (dec.Count == 0) return guillotinePlan;
+    if (guillotinePlan.Count < dec.Count) return guillotinePlan;
+    if (guillotinePlan.Count > dec.Count) return dec;
     // On equal sheet counts MinCut takes the guillotine plan; FewestSheets keeps the requested
     // decode.
-    return p.Goal == CutGoal.MinCut ? nonGui : dec;
+    return p.Goal == CutGoal.MinCut ? guillotinePlan : dec;
   }
 
   /// <summary>
@@ -186,16 +186,16 @@ internal static class LayoutDecoder
       if (withCut) cut += SharedCut(s);
     }
     double big = 0;
-    int irreg = 0;
+    int stand = 0;
     if (withBig)
       foreach (PackedSheet s in sheets)
       {
         // The largest free rectangle over all sheets, not a sum.
         big = Math.Max(big, BiggestFreeRect(s));
         foreach (PackedPart p in s.Parts)
-          if (p.H > p.W) irreg++;   // piese cu H > W
+          if (p.H > p.W) stand++;   // piese cu H > W
       }
-    return new Fitness(sheets.Count, area, cut, big, irreg);
+    return new Fitness(sheets.Count, area, cut, big, stand);
   }
 
   /// <summary>
@@ -245,7 +245,7 @@ internal static class LayoutDecoder
 
   private static List<Rect> MergeFree(List<Rect> rects)
   {
-    var rects2 = new List<Rect>(rects);
+    var list = new List<Rect>(rects);
     bool changed = true;
     int iter = 0;
     // The scan restarts after every single merge and stops after 20 merges, so a result with many
@@ -253,10 +253,10 @@ internal static class LayoutDecoder
     while (changed && iter++ < 20)
     {
       changed = false;
-      for (int i = 0; i < rects2.Count && !changed; i++)
-        for (int j = i + 1; j < rects2.Count && !changed; j++)
+      for (int i = 0; i < list.Count && !changed; i++)
+        for (int j = i + 1; j < list.Count && !changed; j++)
         {
-          Rect a = rects2[i], b = rects2[j];
+          Rect a = list[i], b = list[j];
           // A horizontal join needs equal Y and equal height. A vertical join below needs equal X
           // and equal width.
           if (Math.Abs(a.Y - b.Y) <= 1e-6 && Math.Abs(a.H - b.H) <= 1e-6)
@@ -264,8 +264,8 @@ internal static class LayoutDecoder
             if (Math.Abs(a.X + a.W - b.X) <= 1e-6 || Math.Abs(b.X + b.W - a.X) <= 1e-6)
             {
               double nx = Math.Min(a.X, b.X);
-              rects2[i] = new Rect(nx, a.Y, Math.Max(a.X + a.W, b.X + b.W) - nx, a.H);
-              rects2.RemoveAt(j);
+              list[i] = new Rect(nx, a.Y, Math.Max(a.X + a.W, b.X + b.W) - nx, a.H);
+              list.RemoveAt(j);
               changed = true;
             }
           }
@@ -274,14 +274,14 @@ internal static class LayoutDecoder
             if (Math.Abs(a.Y + a.H - b.Y) <= 1e-6 || Math.Abs(b.Y + b.H - a.Y) <= 1e-6)
             {
               double ny = Math.Min(a.Y, b.Y);
-              rects2[i] = new Rect(a.X, ny, a.W, Math.Max(a.Y + a.H, b.Y + b.H) - ny);
-              rects2.RemoveAt(j);
+              list[i] = new Rect(a.X, ny, a.W, Math.Max(a.Y + a.H, b.Y + b.H) - ny);
+              list.RemoveAt(j);
               changed = true;
             }
           }
         }
     }
-    return rects2;
+    return list;
   }
 
   /// <summary>Tăieri comune între sloturi adiacente.</summary>
@@ -327,9 +327,9 @@ internal static class LayoutDecoder
       bool wantRot = rot[idx] && inst.CanRotate;
       // The preferred orientation is tried first and the other one is the fallback. A
       // non-rotatable part skips the rotated entry.
-      bool[] order2 = wantRot ? new[] { true, false } : new[] { false, true };
+      bool[] orders = wantRot ? new[] { true, false } : new[] { false, true };
 
-      foreach (bool orient in order2)
+      foreach (bool orient in orders)
       {
         if (orient && !inst.CanRotate) continue;
         (double w, double h) = orient ? (inst.H, inst.W) : (inst.W, inst.H);
@@ -380,16 +380,14 @@ internal static class LayoutDecoder
     (double x, double y)? best = null;
 
     // Only left ends of skyline segments are candidate x positions.
-    foreach ((double vx, double vy, double _) in seg)
+    foreach ((double xt, double _, double _) in seg)
     {
-      double xt = vx;
       if (xt + pw > uw + 1e-6) continue;
       double yt = 0;
-      // Here the tuple reads as (x, level, width). The part rests on the highest segment that
-      // overlaps [xt, xt+pw).
-      foreach ((double s, double e, double sh) in seg)
-        if (s + sh > xt + 1e-6 && s < xt + pw - 1e-6)
-          yt = Math.Max(yt, e);
+      // The part rests on the highest segment that overlaps [xt, xt+pw).
+      foreach ((double vx, double vy, double vw) in seg)
+        if (vx + vw > xt + 1e-6 && vx < xt + pw - 1e-6)
+          yt = Math.Max(yt, vy);
       if (yt + ph > uh + 1e-6) continue;
       // Lowest y wins; for equal y, the smaller x wins.
       if (best == null || yt < best.Value.y - 1e-6
@@ -598,14 +596,14 @@ internal static class LayoutDecoder
     }
 
     // bandă nouă deasupra celor existente
-    double tineraBand = 0;
+    double bandTop = 0;
     // A new band starts on top of the tallest existing band top, and its height is this part's
     // slot height.
-    foreach (Band b in g.Bands) tineraBand = Math.Max(tineraBand, b.BaseY + b.Height);
-    if (tineraBand + ph <= uh + 1e-6)
+    foreach (Band b in g.Bands) bandTop = Math.Max(bandTop, b.BaseY + b.Height);
+    if (bandTop + ph <= uh + 1e-6)
     {
-      var nb = new Band { BaseY = tineraBand, Height = ph, Cursor = 0, Items = 1 };
-      Add(g, inst, orient, w, h, uw, uh, 0, tineraBand);
+      var nb = new Band { BaseY = bandTop, Height = ph, Cursor = 0, Items = 1 };
+      Add(g, inst, orient, w, h, uw, uh, 0, bandTop);
       nb.Cursor = pw;
       g.Bands.Add(nb);
       return true;
@@ -639,12 +637,12 @@ internal static class LayoutDecoder
         b.Items++;
         return true;
       }
-    double tineraBand = 0;
-    foreach (Band b in g.Bands) tineraBand = Math.Max(tineraBand, b.BaseY + b.Height);
-    if (tineraBand + ph <= uh + 1e-6)
+    double bandTop = 0;
+    foreach (Band b in g.Bands) bandTop = Math.Max(bandTop, b.BaseY + b.Height);
+    if (bandTop + ph <= uh + 1e-6)
     {
-      var newBand = new Band { BaseY = tineraBand, Height = ph, Cursor = 0, Items = 1 };
-      Add(g, inst, orient, w, h, uw, uh, 0, tineraBand);
+      var newBand = new Band { BaseY = bandTop, Height = ph, Cursor = 0, Items = 1 };
+      Add(g, inst, orient, w, h, uw, uh, 0, bandTop);
       newBand.Cursor = pw;
       g.Bands.Add(newBand);
       return true;
