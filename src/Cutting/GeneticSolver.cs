@@ -41,14 +41,14 @@ internal static class GeneticSolver
         var sw = System.Diagnostics.Stopwatch.StartNew();
 
         // Fitness values stay index-aligned with pop, so fits[i] always belongs to pop[i].
-        var fits0 = new Fitness[pop.Count];
+        var fits = new Fitness[pop.Count];
         bool cancelled = false;
         for (int i = 0; i < pop.Count; i++)
         {
             var layout = LayoutDecoder.DecodeForGoal(items, pop[i].Order, pop[i].Rot, uw, uh, pl, pw, p);
             evals++;
             var fit = LayoutDecoder.Measure(layout, isMinCut, isBig);
-            fits0[i] = fit;
+            fits[i] = fit;
             TryBetter(layout, fit);
             if (ct.IsCancellationRequested) { cancelled = true; break; }
         }
@@ -64,9 +64,6 @@ internal static class GeneticSolver
             if (ct.IsCancellationRequested) return new GaResult(bestLayout ?? new List<PackedSheet>(), bestFit, evals, true);
             if (sw.Elapsed > p.TimeLimit) break;
 
-            // This holds the previous generation's scores. They must match pop, which is only
-            // replaced after the loop below.
-            var fits = fits0;
             var prevBest = bestFit;
             var next = new List<Genome>(popSize);
             var nextFits = new List<Fitness>(popSize);
@@ -92,7 +89,7 @@ internal static class GeneticSolver
             pop = next;
             // Replaced together with pop so that the indices stay aligned for the next
             // generation's selection.
-            fits0 = nextFits.ToArray();
+            fits = nextFits.ToArray();
             onProgress?.Invoke(gen, bestFit.Sheets, Util(bestFit), evals);
             if (ct.IsCancellationRequested) return new GaResult(bestLayout ?? new List<PackedSheet>(), bestFit, evals, true);
             // The stall count grows only when a generation fails to change the best fitness, and
