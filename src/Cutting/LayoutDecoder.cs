@@ -36,7 +36,7 @@ internal static class LayoutDecoder
   ///    candidatul cu cele mai puține plăci dintre piramidă Big-First, decodarea
   ///    cu orientările alese, raftul ghilotină, decodarea cu rotațiile date și
   ///    ghilotina; la egalitate decide ordinea candidaților.
-  ///  - FewestSheets / MinCut: min(decodarea cerută, ghilotină); la egalitate
+  ///  - MinSheets / MinCut: min(decodarea cerută, ghilotină); la egalitate
   ///    MinCut preferă ghilotina, restul decodarea cerută.
   /// </summary>
   internal static List<PackedSheet> DecodeForGoal(IReadOnlyList<Instance> items,
@@ -77,7 +77,7 @@ internal static class LayoutDecoder
     if (dec.Count == 0) return guillotinePlan;
     if (guillotinePlan.Count < dec.Count) return guillotinePlan;
     if (guillotinePlan.Count > dec.Count) return dec;
-    // On equal sheet counts MinCut takes the guillotine plan; FewestSheets keeps the requested
+    // On equal sheet counts MinCut takes the guillotine plan; the other goals keep the requested
     // decode.
     return p.Goal == CutGoal.MinCut ? guillotinePlan : dec;
   }
