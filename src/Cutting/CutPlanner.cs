@@ -140,8 +140,7 @@ public static class CutPlanner
 
       foreach (var part in req.Parts)
       {
-        double big = part.CanRotate ? Math.Max(part.LengthMm, part.WidthMm) : part.LengthMm;
-        double small = part.CanRotate ? Math.Min(part.LengthMm, part.WidthMm) : part.WidthMm;
+        var (big, small) = InstanceSides(part);
         if (!PartFits(big, small, part.CanRotate, wx, wy))
         {
           fits = false;
@@ -192,6 +191,14 @@ public static class CutPlanner
            $"Подойдёт вариант «{modeHint}». Подтвердите раскладку вплотную к краю листа.";
   }
 
+  /// <summary>
+  /// Instances are stored as big × small, or length × width when the part may not rotate; rotation
+  /// is tracked separately by the genome.
+  /// </summary>
+  private static (double Big, double Small) InstanceSides(CutPartItem part) => part.CanRotate
+    ? (Math.Max(part.LengthMm, part.WidthMm), Math.Min(part.LengthMm, part.WidthMm))
+    : (part.LengthMm, part.WidthMm);
+
   /// <summary>Разворачивает задание в список одиночных экземпляров. wx/wy — тесный урезанный лист.</summary>
   private static List<Instance> Expand(CutRequest req, CutParams pr, double wx, double wy, out string? error)
   {
@@ -203,10 +210,7 @@ public static class CutPlanner
       // The first invalid part aborts expansion; the partial list is returned but Solve ignores it
       // once error is set.
       if (pc.Quantity <= 0) { error = $"Деталь «{pc.Name}»: количество должно быть больше нуля."; return list; }
-      // Instances are stored as big × small, or length × width when the part may not rotate;
-      // rotation is tracked separately by the genome.
-      double big = pc.CanRotate ? Math.Max(pc.LengthMm, pc.WidthMm) : pc.LengthMm;
-      double small = pc.CanRotate ? Math.Min(pc.LengthMm, pc.WidthMm) : pc.WidthMm;
+      var (big, small) = InstanceSides(pc);
       if (big <= 0 || small <= 0) { error = $"Деталь «{pc.Name}»: размеры должны быть больше нуля."; return list; }
       if (!PartFits(big, small, pc.CanRotate, wx, wy))
       {
